@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace _3DReconstrucction
+{
+    public partial class App : Application
+    {
+    }
+}
