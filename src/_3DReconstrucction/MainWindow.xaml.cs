@@ -111,11 +111,11 @@ namespace _3DReconstrucction
                 using (var proc = Process.Start(psi))
                 {
                     // Both streams are drained to the end before WaitForExit; if one pipe fills
-                    // while the script blocks writing, waiting first would hang. Stdout is read
-                    // fully before stderr, so a script that writes a lot to stderr can still
-                    // stall.
+                    // while the script blocks writing, waiting first would hang. Stderr is read
+                    // in the background while stdout is read, so neither pipe can fill.
+                    var errorTask = proc.StandardError.ReadToEndAsync();
                     string output = proc.StandardOutput.ReadToEnd();
-                    string error = proc.StandardError.ReadToEnd();
+                    string error = errorTask.Result;
                     proc.WaitForExit();
 
                     if (proc.ExitCode == 0)

@@ -42,10 +42,14 @@ namespace _3DReconstrucction.DualCameraNotebookApp
                         capture1.Read(frame1);
                         capture2.Read(frame2);
 
-                        // Frames are skipped until both cameras return one; if a camera stops
-                        // delivering, the loop spins without showing anything or reading keys.
+                        // Frames are skipped until both cameras return one; keys are still
+                        // polled, so 'q' ends the preview if a camera stops delivering.
                         if (frame1.Empty() || frame2.Empty())
+                        {
+                            if (Cv2.WaitKey(1) == 'q')
+                                break;
                             continue;
+                        }
 
                         Cv2.ImShow("USB Camera 1", frame1);
                         Cv2.ImShow("USB Camera 2", frame2);
